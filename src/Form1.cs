@@ -398,7 +398,7 @@ namespace DorvaRen
             string fileName = "";
             try
             {
-                fileName2 = path.Substring(path.LastIndexOf(@"\") + 1);
+                fileName2 = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 if (Directory.Exists(path))
                 {
                     download_Folder = path;
@@ -406,7 +406,7 @@ namespace DorvaRen
                 }
                 else
                 {
-                    download_Folder = path.Substring(0, path.LastIndexOf(@"\"));
+                    download_Folder = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
                     if (fileName2.LastIndexOf(".") == -1)
                     {
                         fileName = fileName2;

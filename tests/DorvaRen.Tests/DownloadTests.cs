@@ -1,0 +1,93 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DorvaRen.Tests
+{
+    public class DownloadTests : IClassFixture<SiteFixture>, IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public DownloadTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        /// <summary>
+        /// The window, dropped on as the desktop does: its DragDrop event with a FileDrop DataObject.
+        /// </summary>
+        private class DroppedOnForm : Form1
+        {
+            public DroppedOnForm() : base("")
+            {
+            }
+
+            public string[] Drop(string path)
+            {
+                Show();
+                OnDragDrop(new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.Link, DragDropEffects.Link));
+                ListBox list = (ListBox)Controls["listBox1"];
+                SiteFixture.PumpUntil(() => list.Items.Cast<string>().Any(item => item == "下载完成" || item == "未找到字幕" || item.Contains("错误")));
+                string[] items = list.Items.Cast<string>().ToArray();
+                Close();
+                return items;
+            }
+        }
+
+        private string Video(string name)
+        {
+            string path = Path.Combine(_folder, name);
+            File.WriteAllText(path, "");
+            return path;
+        }
+
+        [Theory]
+        [InlineData("The.Show.S01E02.720p.WEB.h264-AAA.mkv", "The.Show.S01E02.720p.HDTV.x264-AAA.srt")]
+        [InlineData("The.Show.S01E02.720p.WEB.h264-CCC.mkv", "The.Show.S01E02.1080p.WEB-DL.H264-BBB.srt")]
+        public void ADroppedVideoGetsTheRowOfItsGroupElseTheMostDownloaded(string video, string subtitle)
+        {
+            string[] items = new DroppedOnForm().Drop(Video(video));
+
+            Assert.Equal("下载完成", items.Last());
+            Assert.Equal(new[] { subtitle, video }, Directory.GetFiles(_folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void ADroppedFolderGetsItsSubtitleInside()
+        {
+            string folder = Path.Combine(_folder, "Lone.Film.2019");
+            Directory.CreateDirectory(folder);
+
+            new DroppedOnForm().Drop(folder);
+
+            Assert.True(File.Exists(Path.Combine(folder, "Lone.Film.2019.srt")));
+        }
+
+        [Fact]
+        public void AVideoThatNothingMatchesGetsNothing()
+        {
+            string[] items = new DroppedOnForm().Drop(Video("Nothing.Here.mkv"));
+
+            Assert.Contains("未找到字幕", items);
+            Assert.Single(Directory.GetFileSystemEntries(_folder));
+        }
+
+        [Fact]
+        public void StartedWithFileItDownloadsBesideItAndEnds()
+        {
+            string video = Video("The.Show.S01E02.720p.WEB.h264-AAA.mkv");
+            Process program = Process.Start(new ProcessStartInfo("mono", $"\"{typeof(Form1).Assembly.Location}\" \"-file={video}\"") { UseShellExecute = false });
+
+            Assert.True(program.WaitForExit(30000));
+            Assert.True(File.Exists(Path.Combine(_folder, "The.Show.S01E02.720p.HDTV.x264-AAA.srt")));
+        }
+    }
+}
