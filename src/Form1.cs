@@ -486,7 +486,7 @@ namespace DorvaRen
             {
                 Directory.CreateDirectory(_targetPath);
             }
-            string path = Process.GetCurrentProcess().MainModule.FileName;
+            string path = typeof(Form1).Assembly.Location;
             if (path.IndexOf(".vshost.") > 0)
             {
                 path = path.Replace("vshost.", "");
