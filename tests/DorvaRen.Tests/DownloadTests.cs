@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -35,7 +36,12 @@ namespace DorvaRen.Tests
                 Show();
                 OnDragDrop(new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.Link, DragDropEffects.Link));
                 ListBox list = (ListBox)Controls["listBox1"];
-                SiteFixture.PumpUntil(() => list.Items.Cast<string>().Any(item => item == "下载完成" || item == "未找到字幕" || item.Contains("错误")));
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!list.Items.Cast<string>().Any(item => item == "下载完成" || item == "未找到字幕" || item.Contains("错误")) && watch.Elapsed.TotalSeconds < 30)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
                 string[] items = list.Items.Cast<string>().ToArray();
                 Close();
                 return items;

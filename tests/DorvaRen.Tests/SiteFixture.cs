@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,19 +48,6 @@ namespace DorvaRen.Tests
         public void Dispose()
         {
             _server.Kill();
-        }
-
-        /// <summary>
-        /// Handles the window's events until the condition holds, for 30 seconds at the most.
-        /// </summary>
-        public static void PumpUntil(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed.TotalSeconds < 30)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
         }
     }
 }
