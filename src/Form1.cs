@@ -97,51 +97,59 @@ namespace DorvaRen
                 stringIsBOX_OFFICE = splitArr[splitArr.Length-1];
             }
             bool firstTry = true;
-            for (int i = mixSplit + 1; i > 0; i--)
+            try
             {
-                html = string.Empty;
-                if (i < mixSplit + 1)
+                for (int i = mixSplit + 1; i > 0; i--)
                 {
-                    for (int j = 0; j < i; j++)
+                    html = string.Empty;
+                    if (i < mixSplit + 1)
                     {
-                        html = html + "." + wordsList[j];
-                    }
-                    html = html.Substring(1);
-
-                    for (int index = 0; index < _excludeWordsArr.Length; index++)
-                    {
-                        int startIndex = html.ToLower().IndexOf(_excludeWordsArr[index].ToLower());
-                        if (startIndex > 1)
+                        for (int j = 0; j < i; j++)
                         {
-                            html = html.Substring(0, startIndex);
-                            break;
+                            html = html + "." + wordsList[j];
+                        }
+                        html = html.Substring(1);
+
+                        for (int index = 0; index < _excludeWordsArr.Length; index++)
+                        {
+                            int startIndex = html.ToLower().IndexOf(_excludeWordsArr[index].ToLower());
+                            if (startIndex > 1)
+                            {
+                                html = html.Substring(0, startIndex);
+                                break;
+                            }
                         }
                     }
-                }
-                else
-                {
-                    html = _currentWork;
-                }
-                result = FindSub(html, out t);
-
-                if (result > 0)
-                {
-                    findResult = true;
-                    break;
-                }
-
-                if(!firstTry)
-                {
-                    html = html.Replace(".", " ");
+                    else
+                    {
+                        html = _currentWork;
+                    }
                     result = FindSub(html, out t);
+
                     if (result > 0)
                     {
                         findResult = true;
                         break;
                     }
-                }
 
-                firstTry = false;
+                    if(!firstTry)
+                    {
+                        html = html.Replace(".", " ");
+                        result = FindSub(html, out t);
+                        if (result > 0)
+                        {
+                            findResult = true;
+                            break;
+                        }
+                    }
+
+                    firstTry = false;
+                }
+            }
+            catch (WebException)
+            {
+                _downloadTask.ReportProgress(-1, "网络错误");
+                return;
             }
 
             if (!findResult)
@@ -199,14 +207,14 @@ namespace DorvaRen
                 _subInfoDict.Add(0, info);
             }
 
-            int topDownloadCount = 0;
+            int topDownloadCount = -1;
             int topDownloadCountIndex = 0;
             int subIndex = -1;
             foreach (KeyValuePair<int, SubInfo> i in _subInfoDict)
             {
-                Regex regex = new Regex(@"[^一-龥a-zA-Z0-9]" + stringIsBOX_OFFICE + "[^一-龥a-zA-Z0-9]");
+                Regex regex = new Regex(@"[^一-龥a-zA-Z0-9]" + Regex.Escape(stringIsBOX_OFFICE) + "[^一-龥a-zA-Z0-9]");
                 Match match = regex.Match(i.Value.Name);
-                if (match.Success)
+                if (stringIsBOX_OFFICE != string.Empty && match.Success)
                 {
                     subIndex = i.Key;
                     break;
@@ -228,19 +236,35 @@ namespace DorvaRen
                 _downloadTask.ReportProgress(1, _subInfoDict[topDownloadCountIndex].Name);
             }
             WebClient client = new WebClient();
-            Stream s = client.OpenRead(_currentWork);
-            StreamReader sr = new StreamReader(s);
-            while (html != null)
+            try
             {
-                html = sr.ReadLine();
-                if (html.IndexOf("<span class=\"dl\">下载字幕 | <small>") >= 0)
+                Stream s = client.OpenRead(_currentWork);
+                StreamReader sr = new StreamReader(s);
+                while (html != null)
                 {
-                    break;
+                    html = sr.ReadLine();
+                    if (html != null && html.IndexOf("<span class=\"dl\">下载字幕 | <small>") >= 0)
+                    {
+                        break;
+                    }
                 }
+                sr.Close();
+                s.Close();
             }
-            sr.Close();
-            s.Close();
-            client.Dispose();
+            catch (WebException)
+            {
+                _downloadTask.ReportProgress(-1, "网络错误");
+                return;
+            }
+            finally
+            {
+                client.Dispose();
+            }
+            if (html == null)
+            {
+                _downloadTask.ReportProgress(-1, "未找到下载链接");
+                return;
+            }
             html = html.Substring(html.IndexOf("href=\"") + 6);
             html = html.Substring(0, html.IndexOf("\""));
             string s1 = html;
@@ -273,8 +297,8 @@ namespace DorvaRen
                     }
                     else
                     {
-                        fileName = fileName.Substring(fileName.IndexOf("\"") + 1);
-                        fileName = fileName.Substring(0, fileName.IndexOf("\""));
+                        fileName = fileName.Substring(fileName.IndexOf("filename=") + 9).Trim();
+                        fileName = fileName.StartsWith("\"") ? fileName.Substring(1, fileName.IndexOf("\"", 1) - 1) : fileName.Split(';')[0];
                     }
                     fileName = fileName.Replace(@"\", "").Replace(@"/", "").Replace(":", "").Replace(@"<", "").Replace(@">", "").Replace(@"|", "").Replace(@"?", "").Replace(":", "");
 
@@ -342,7 +366,7 @@ namespace DorvaRen
         private int FindSub(string url, out string html)
         {
             int result = 0;
-            string s = "http://www.zimuku.net/search?ad=1&q=" + url;
+            string s = "http://www.zimuku.net/search?ad=1&q=" + Uri.EscapeDataString(url);
             Console.WriteLine(s);
             WebClient client = new WebClient();
             Stream st = client.OpenRead(s);
@@ -491,12 +515,12 @@ namespace DorvaRen
             {
                 path = path.Replace("vshost.", "");
             }
-            if (File.Exists(newPath))
-            {
-                File.Delete(newPath);
-            }
             try
             {
+                if (File.Exists(newPath))
+                {
+                    File.Delete(newPath);
+                }
                 File.Copy(path, newPath, true);
             }
             catch

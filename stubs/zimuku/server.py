@@ -3,7 +3,8 @@
 # site's search, detail and download pages over a catalogue folder and is reached as the
 # program's HTTP proxy: python3 server.py PORT FOLDER, then http_proxy=http://127.0.0.1:PORT.
 # FOLDER holds the subtitle files and catalogue.tsv: NAME, COUNT, FILE a line, tab-separated;
-# a subtitle's ID is its line's number, from 1.
+# a subtitle's ID is its line's number, from 1. A subtitle with no FILE gets a detail page with
+# no download link.
 import html
 import os
 import re
@@ -42,10 +43,10 @@ def search(catalogue, words):
     return f"<table class=\"table\" id=\"subtb\">\n<tbody>\n\n{rows}</tbody>\n</table>\n"
 
 
-def detail(n, name):
-    return (f"<h1>{html.escape(name)}</h1>\n<ul>\n"
-            f"<li class=\"li dlsub\"><a id=\"down1\" href=\"dld/{n}.html\" target=\"_blank\">"
-            "<span class=\"dl\">下载字幕 | <small>(1KB)</small></span></a></li>\n</ul>\n")
+def detail(n, name, file):
+    link = (f"<li class=\"li dlsub\"><a id=\"down1\" href=\"dld/{n}.html\" target=\"_blank\">"
+            "<span class=\"dl\">下载字幕 | <small>(1KB)</small></span></a></li>\n")
+    return f"<h1>{html.escape(name)}</h1>\n<ul>\n{link if file else ''}</ul>\n"
 
 
 class Site(BaseHTTPRequestHandler):
@@ -56,8 +57,8 @@ class Site(BaseHTTPRequestHandler):
         if url.path == "/search":
             self.send(search(self.server.catalogue, parse_qs(url.query).get("q", [""])[0]).encode())
         elif sub and page.group(1) == "detail":
-            self.send(detail(page.group(2), sub[0]).encode())
-        elif sub:
+            self.send(detail(page.group(2), sub[0], sub[2]).encode())
+        elif sub and sub[2]:
             with open(os.path.join(self.server.folder, sub[2]), "rb") as f:
                 self.send(f.read(), "application/octet-stream",
                           f"attachment; filename=\"{sub[2]}\"")

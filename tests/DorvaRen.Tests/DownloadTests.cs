@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -37,7 +38,7 @@ namespace DorvaRen.Tests
                 OnDragDrop(new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.Link, DragDropEffects.Link));
                 ListBox list = (ListBox)Controls["listBox1"];
                 Stopwatch watch = Stopwatch.StartNew();
-                while (!list.Items.Cast<string>().Any(item => item == "下载完成" || item == "未找到字幕" || item.Contains("错误")) && watch.Elapsed.TotalSeconds < 30)
+                while (!list.Items.Cast<string>().Any(item => item == "下载完成" || item.StartsWith("未找到") || item.Contains("错误")) && watch.Elapsed.TotalSeconds < 30)
                 {
                     Application.DoEvents();
                     Thread.Sleep(20);
@@ -58,12 +59,13 @@ namespace DorvaRen.Tests
         [Theory]
         [InlineData("The.Show.S01E02.720p.WEB.h264-AAA.mkv", "The.Show.S01E02.720p.HDTV.x264-AAA.srt")]
         [InlineData("The.Show.S01E02.720p.WEB.h264-CCC.mkv", "The.Show.S01E02.1080p.WEB-DL.H264-BBB.srt")]
+        [InlineData("Quiet.Film.2020.1080p.BluRay-GGG.mkv", "Quiet.Film.2020.srt")]
         public void ADroppedVideoGetsTheRowOfItsGroupElseTheMostDownloaded(string video, string subtitle)
         {
             string[] items = new DroppedOnForm().Drop(Video(video));
 
             Assert.Equal("下载完成", items.Last());
-            Assert.Equal(new[] { subtitle, video }, Directory.GetFiles(_folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+            Assert.Equal(new[] { subtitle, video }.OrderBy(name => name), Directory.GetFiles(_folder).Select(Path.GetFileName).OrderBy(name => name));
         }
 
         [Fact]
@@ -84,6 +86,30 @@ namespace DorvaRen.Tests
 
             Assert.Contains("未找到字幕", items);
             Assert.Single(Directory.GetFileSystemEntries(_folder));
+        }
+
+        [Fact]
+        public void ASubtitlePageWithoutADownloadLinkIsReported()
+        {
+            string[] items = new DroppedOnForm().Drop(Video("Gone.Film.2018.mkv"));
+
+            Assert.Equal("未找到下载链接", items.Last());
+            Assert.Single(Directory.GetFileSystemEntries(_folder));
+        }
+
+        [Fact]
+        public void AnUnreachableSiteIsReported()
+        {
+            IWebProxy site = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+            try
+            {
+                Assert.Equal("网络错误", new DroppedOnForm().Drop(Video("The.Show.S01E02.720p.WEB.h264-AAA.mkv")).Last());
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = site;
+            }
         }
 
         [Fact]
