@@ -368,13 +368,12 @@ namespace DorvaRen
             int result = 0;
             string s = "http://www.zimuku.net/search?ad=1&q=" + Uri.EscapeDataString(url);
             Console.WriteLine(s);
-            WebClient client = new WebClient();
-            Stream st = client.OpenRead(s);
-            StreamReader sr = new StreamReader(st);
-            html = sr.ReadToEnd();
-            st.Close();
-            sr.Close();
-            client.Dispose();
+            using (WebClient client = new WebClient())
+            using (Stream st = client.OpenRead(s))
+            using (StreamReader sr = new StreamReader(st))
+            {
+                html = sr.ReadToEnd();
+            }
             if (html.IndexOf("<tbody>") >= 0)
             {
                 result = 1;
