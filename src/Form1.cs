@@ -47,10 +47,10 @@ namespace DorvaRen
             }
         }
 
-        private void SetDownloadTask(string currentLink)
+        private void SetDownloadTask(string fileName)
         {
             _subInfoDict.Clear();
-            _currentWork = currentLink;
+            _currentWork = fileName;
             _downloadTask = new BackgroundWorker();
             _downloadTask.WorkerReportsProgress = true;
             _downloadTask.ProgressChanged += new ProgressChangedEventHandler(_downloadTask_ProgressChanged);
@@ -81,28 +81,28 @@ namespace DorvaRen
 
             _downloadTask.ReportProgress(1, "正在查找字幕...");
             List<string> wordsList = _currentWork.Split(new char[] { '.', ' ' }).ToList();
-            int mixSplit = 5;
+            int maxWords = 5;
             if (wordsList.Count <=5)
             {
-                mixSplit = wordsList.Count;
+                maxWords = wordsList.Count;
             }
-            string t = string.Empty;
+            string page = string.Empty;
 
             bool findResult = false;
             int result = 0;
             string[] splitArr = _currentWork.Split(_wordsSpliter);
-            string stringIsBOX_OFFICE = string.Empty;
+            string releaseGroup = string.Empty;
             if(splitArr.Length >2)
             {
-                stringIsBOX_OFFICE = splitArr[splitArr.Length-1];
+                releaseGroup = splitArr[splitArr.Length-1];
             }
             bool firstTry = true;
             try
             {
-                for (int i = mixSplit + 1; i > 0; i--)
+                for (int i = maxWords + 1; i > 0; i--)
                 {
                     html = string.Empty;
-                    if (i < mixSplit + 1)
+                    if (i < maxWords + 1)
                     {
                         for (int j = 0; j < i; j++)
                         {
@@ -124,7 +124,7 @@ namespace DorvaRen
                     {
                         html = _currentWork;
                     }
-                    result = FindSub(html, out t);
+                    result = FindSub(html, out page);
 
                     if (result > 0)
                     {
@@ -135,7 +135,7 @@ namespace DorvaRen
                     if(!firstTry)
                     {
                         html = html.Replace(".", " ");
-                        result = FindSub(html, out t);
+                        result = FindSub(html, out page);
                         if (result > 0)
                         {
                             findResult = true;
@@ -167,9 +167,9 @@ namespace DorvaRen
             _downloadTask.ReportProgress(1, "已找到字幕...");
             if (result == 1)
             {
-                t = t.Substring(t.IndexOf("<tbody>") + 7);
-                t = t.Substring(0, t.IndexOf("</tbody>"));
-                List<string> rawLines = t.Split(new string[]{"\n"},StringSplitOptions.None).ToList();
+                page = page.Substring(page.IndexOf("<tbody>") + 7);
+                page = page.Substring(0, page.IndexOf("</tbody>"));
+                List<string> rawLines = page.Split(new string[]{"\n"},StringSplitOptions.None).ToList();
                 rawLines.RemoveAt(rawLines.Count - 1);
                 rawLines.RemoveAt(0);
                 rawLines.RemoveAt(0);
@@ -201,9 +201,9 @@ namespace DorvaRen
 
             if (result == 2)
             {
-                t = t.Substring(t.IndexOf("<div class=\"persub clearfix\">") + 29);
-                t = t.Substring(0, t.IndexOf("clearfix\">"));
-                SubInfo info = new SubInfo(t, 2);
+                page = page.Substring(page.IndexOf("<div class=\"persub clearfix\">") + 29);
+                page = page.Substring(0, page.IndexOf("clearfix\">"));
+                SubInfo info = new SubInfo(page, 2);
                 _subInfoDict.Add(0, info);
             }
 
@@ -212,9 +212,9 @@ namespace DorvaRen
             int subIndex = -1;
             foreach (KeyValuePair<int, SubInfo> i in _subInfoDict)
             {
-                Regex regex = new Regex(@"[^一-龥a-zA-Z0-9]" + Regex.Escape(stringIsBOX_OFFICE) + "[^一-龥a-zA-Z0-9]");
+                Regex regex = new Regex(@"[^一-龥a-zA-Z0-9]" + Regex.Escape(releaseGroup) + "[^一-龥a-zA-Z0-9]");
                 Match match = regex.Match(i.Value.Name);
-                if (stringIsBOX_OFFICE != string.Empty && match.Success)
+                if (releaseGroup != string.Empty && match.Success)
                 {
                     subIndex = i.Key;
                     break;
@@ -267,10 +267,10 @@ namespace DorvaRen
             }
             html = html.Substring(html.IndexOf("href=\"") + 6);
             html = html.Substring(0, html.IndexOf("\""));
-            string s1 = html;
+            string downloadLink = html;
             if (html.IndexOf("http") != 0)
             {
-                s1 = "http://www.zimuku.net/" + html;
+                downloadLink = "http://www.zimuku.net/" + html;
             }
             _downloadTask.ReportProgress(1, "正在下载字幕...");
             
@@ -281,7 +281,7 @@ namespace DorvaRen
                 try
                 {
                     client1.Headers.Add(HttpRequestHeader.Referer, _currentWork);
-                    Uri uri = new Uri(s1);
+                    Uri uri = new Uri(downloadLink);
                     _downloadTask.ReportProgress(1, "等待...");
                     client1.DownloadProgressChanged += new DownloadProgressChangedEventHandler(client2_DownloadProgressChanged);
                     client1.DownloadFileCompleted += new AsyncCompletedEventHandler(client2_DownloadFileCompleted);
@@ -293,7 +293,7 @@ namespace DorvaRen
                     fileName = client1.ResponseHeaders["Content-Disposition"];
                     if (fileName == null)
                     {
-                        fileName = s1.Substring(s1.LastIndexOf("/") + 1);
+                        fileName = downloadLink.Substring(downloadLink.LastIndexOf("/") + 1);
                     }
                     else
                     {
@@ -417,26 +417,26 @@ namespace DorvaRen
         private void StartDownload(string path)
         {
             string download_Folder;
-            string fileName2;
+            string lastPart;
             string fileName = "";
             try
             {
-                fileName2 = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                lastPart = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 if (Directory.Exists(path))
                 {
                     download_Folder = path;
-                    fileName = fileName2;
+                    fileName = lastPart;
                 }
                 else
                 {
                     download_Folder = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
-                    if (fileName2.LastIndexOf(".") == -1)
+                    if (lastPart.LastIndexOf(".") == -1)
                     {
-                        fileName = fileName2;
+                        fileName = lastPart;
                     }
                     else
                     {
-                        fileName = fileName2.Substring(0, fileName2.LastIndexOf("."));
+                        fileName = lastPart.Substring(0, lastPart.LastIndexOf("."));
                     }
                 }
             }
@@ -480,7 +480,7 @@ namespace DorvaRen
         {
             Button btn = (Button)sender;
             string newPath = _targetPath + @"\DorvaRen.exe";
-            string newPath2 = _targetPath + @"\WinRAR.exe";
+            string newWinRarPath = _targetPath + @"\WinRAR.exe";
             if (btn.Text.IndexOf("取消") >= 0)
             {
                 RegistrationUtility.DeleteRegistryKey("HKEY_CLASSES_ROOT", @"*\shell\下载字幕", "");
@@ -492,9 +492,9 @@ namespace DorvaRen
                     {
                         File.Delete(newPath);
                     }
-                    if (File.Exists(newPath2))
+                    if (File.Exists(newWinRarPath))
                     {
-                        File.Delete(newPath2);
+                        File.Delete(newWinRarPath);
                     }
                 }
                 catch
