@@ -23,7 +23,7 @@ namespace DorvaRen
         private char[] _wordsSpliter = new char[] { '.', '-','@','_',' '};
         Dictionary<int, SubInfo> _subInfoDict = new Dictionary<int, SubInfo>();
         private BackgroundWorker _downloadTask; 
-        private bool _downloadTaskLocker = false;
+        private bool _downloadCompleted = false;
         private int _downloadPercentage = 0;
         private string _filePath = "";
         private string _targetPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\DorvaRen";
@@ -283,10 +283,10 @@ namespace DorvaRen
                     client1.Headers.Add(HttpRequestHeader.Referer, _currentWork);
                     Uri uri = new Uri(downloadLink);
                     _downloadTask.ReportProgress(1, "等待...");
-                    client1.DownloadProgressChanged += new DownloadProgressChangedEventHandler(client2_DownloadProgressChanged);
-                    client1.DownloadFileCompleted += new AsyncCompletedEventHandler(client2_DownloadFileCompleted);
+                    client1.DownloadProgressChanged += new DownloadProgressChangedEventHandler(client1_DownloadProgressChanged);
+                    client1.DownloadFileCompleted += new AsyncCompletedEventHandler(client1_DownloadFileCompleted);
                     client1.DownloadFileAsync(uri, _downloadFolder + "\\" + _tmpFileName);
-                    while (!_downloadTaskLocker)
+                    while (!_downloadCompleted)
                     {
                         Thread.Sleep(200);
                     }
@@ -341,12 +341,12 @@ namespace DorvaRen
             }
         }
 
-        void client2_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        void client1_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            _downloadTaskLocker = true;
+            _downloadCompleted = true;
         }
 
-        void client2_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        void client1_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             SetProgressBarValue myDelegate = new SetProgressBarValue(SetProgressValue);
             this.Invoke(myDelegate, new object[] { e.ProgressPercentage });
@@ -472,7 +472,7 @@ namespace DorvaRen
             string path = files.GetValue(0).ToString();
 
             _downloadPercentage = 0;
-            _downloadTaskLocker = false;
+            _downloadCompleted = false;
             StartDownload(path);
         }
 
