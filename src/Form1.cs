@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using System.Security.Principal;
 using WPFForm.Utilities.RegistryTool;
 namespace DorvaRen
 {
@@ -82,7 +81,7 @@ namespace DorvaRen
             _downloadTask.ReportProgress(1, "正在查找字幕...");
             List<string> wordsList = _currentWork.Split(new char[] { '.', ' ' }).ToList();
             int maxWords = 5;
-            if (wordsList.Count <=5)
+            if (wordsList.Count <= maxWords)
             {
                 maxWords = wordsList.Count;
             }
@@ -348,8 +347,7 @@ namespace DorvaRen
 
         void client1_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            SetProgressBarValue myDelegate = new SetProgressBarValue(SetProgressValue);
-            this.Invoke(myDelegate, new object[] { e.ProgressPercentage });
+            this.Invoke(new SetProgressBarValue(SetProgressValue), e.ProgressPercentage);
         }
         delegate void SetProgressBarValue(int value);
 
