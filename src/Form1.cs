@@ -526,9 +526,9 @@ namespace DorvaRen
                 return;
             }
 
-            if(File.Exists("WinRAR.exe") && !File.Exists(_targetPath + @"\WinRAR.exe"))
+            if(File.Exists("WinRAR.exe") && !File.Exists(newWinRarPath))
             {
-                File.Copy("WinRAR.exe", _targetPath + @"\WinRAR.exe");
+                File.Copy("WinRAR.exe", newWinRarPath);
             }
 
             RegistrationUtility.SetRegistryKey("HKEY_CLASSES_ROOT", @"*\shell\下载字幕\command", "", RegistryValueKind.String, newPath + @" -file=""%1""");
